@@ -118,7 +118,7 @@ public class AlumnosSectionView : UserControl
     /// Must use the same active and inactive colours as UiFactory.Chip so a chip looks the same
     /// after a toggle as when it was created.
     /// </summary>
-    private static void SetChip(RoundedButton chip, bool active)
+    internal static void SetChip(RoundedButton chip, bool active)
     {
         chip.FillColor = active ? Theme.Primary : Theme.ButtonFill;
         chip.HoverColor = active ? Theme.PrimaryDark : Theme.ButtonHover;

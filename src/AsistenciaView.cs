@@ -70,42 +70,10 @@ namespace App1
 
         private RoundedPanel BuildStatCard(string title, string iconGlyph, Color iconBg, Color iconFg, string deltaDefault, Color deltaColor, string subtitle)
         {
-            var card = new RoundedPanel { CornerRadius = 10, FillColor = Theme.Surface, BackColor = Theme.Bg, BorderColor = Theme.Border, BorderSize = 1, HoverBorderColor = Theme.PrimaryLight, Margin = new Padding(0), Padding = new Padding(0) };
-
-            var titleLbl = Theme.Label(title, 8.5f, Theme.Muted, bg: Theme.Surface);
-            titleLbl.Location = new Point(14, 12);
-            card.Controls.Add(titleLbl);
-            Theme.FitCardTitle(titleLbl, card, 68);
-
-            var iconBox = new RoundedPanel { Size = new Size(32, 32), CornerRadius = 8, FillColor = iconBg, BackColor = Theme.Surface, Anchor = AnchorStyles.Top | AnchorStyles.Right };
-            var icon = Theme.Glyph(iconGlyph, 12f, iconFg, Color.Transparent);
-            icon.AutoSize = false;
-            icon.Dock = DockStyle.Fill;
-            icon.TextAlign = ContentAlignment.MiddleCenter;
-            iconBox.Controls.Add(icon);
-            iconBox.Location = new Point(card.Width - 46, 12);
-            // At construction the card width is not yet final, so the icon is re-anchored 46 px
-            // from the right edge whenever the card resizes.
-            card.Resize += (_, _) => iconBox.Location = new Point(card.Width - 46, 12);
-            card.Controls.Add(iconBox);
-
-            var valueRow = new FlowLayoutPanel { Location = new Point(10, 36), AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false, BackColor = Theme.Surface, Margin = new Padding(0), Padding = new Padding(0) };
-            var value = Theme.Label("", 18f, Theme.Text, FontStyle.Bold, bg: Theme.Surface);
-            value.Margin = new Padding(0, 0, 8, 0);
-            var delta = Theme.Label(deltaDefault, 8.5f, deltaColor, FontStyle.Bold, bg: Theme.Surface);
-            delta.Margin = new Padding(0, 9, 0, 0);
-            valueRow.Controls.Add(value);
-            valueRow.Controls.Add(delta);
-            card.Controls.Add(valueRow);
+            var card = UiFactory.StatCard(title, iconGlyph, iconBg, iconFg, deltaDefault, deltaColor, subtitle, out var value, out var delta);
             // `_stats` is filled in card creation order. `UpdateStats` relies on that order: 0
             // average, 1 classes, 2 high, 3 at risk.
             _stats.Add((value, delta));
-
-            var sub = Theme.Label(subtitle, 8.5f, Theme.Muted, bg: Theme.Surface);
-            sub.Location = new Point(14, 84);
-            card.Controls.Add(sub);
-            sub.BringToFront();
-            Theme.FitCardSubtitle(sub, card, 28);
             return card;
         }
 

@@ -91,7 +91,7 @@ public class CarrerasDialog : Form
         _grid.CellDoubleClick += (s, e) => { if (e.RowIndex >= 0) Editar(); };
         container.Controls.Add(_grid, 0, 1);
 
-        var stats = Theme.Label("", 8.5f, Theme.Muted, backColor: Theme.Surface);
+        var stats = Theme.Label("", 8.5f, Theme.Muted, bg: Theme.Surface);
         stats.Dock = DockStyle.Fill;
         stats.TextAlign = ContentAlignment.MiddleLeft;
         container.Controls.Add(stats, 0, 2);

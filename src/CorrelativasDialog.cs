@@ -55,7 +55,7 @@ public class CorrelativasDialog : Form
 
         // Descripcion
         var desc = Theme.Label(L10n.T("Seleccione las materias que deben estar aprobadas para cursar esta materia:"),
-            8.5f, Theme.Muted, backColor: Theme.Surface);
+            8.5f, Theme.Muted, bg: Theme.Surface);
         desc.Dock = DockStyle.Fill;
         desc.TextAlign = ContentAlignment.MiddleLeft;
         container.Controls.Add(desc, 0, 0);
@@ -113,7 +113,7 @@ public class CorrelativasDialog : Form
         actionBar.Controls.Add(cancelBtn);
         container.Controls.Add(actionBar, 0, 3);
 
-        _info = Theme.Label("", 8.5f, Theme.Muted, backColor: Theme.Surface);
+        _info = Theme.Label("", 8.5f, Theme.Muted, bg: Theme.Surface);
         _info.Dock = DockStyle.Fill;
         _info.TextAlign = ContentAlignment.MiddleRight;
         // Added after the two buttons, so the count shows to their right. It must exist before

@@ -54,3 +54,19 @@ public sealed class AsistenciaClase
     public string Fecha { get; set; } = "";
     public bool Presente { get; set; }
 }
+
+/// <summary>
+/// One student's attendance totals; UltimaFecha is the date of the latest class, empty when none.
+/// </summary>
+public sealed class AsistenciaRegistro
+{
+    public int AlumnoId { get; set; }
+    public string Legajo { get; set; } = "";
+    public string Apellido { get; set; } = "";
+    public string Nombre { get; set; } = "";
+    public string Dni { get; set; } = "";
+    public string Carrera { get; set; } = "";
+    public int ClasesPresentes { get; set; }
+    public int ClasesTotales { get; set; }
+    public string UltimaFecha { get; set; } = "";
+}

@@ -214,7 +214,7 @@ namespace App1
             if (r == null) return;
             try
             {
-                Database.AddUsuario(r.Value.usuario, r.Value.nombre, r.Value.rol, r.Value.password);
+                Database.AddUsuario(r.Value.usuario, r.Value.password, r.Value.nombre, r.Value.rol);
                 Reload();
             }
             catch (Exception ex)
@@ -239,7 +239,7 @@ namespace App1
             if (r == null) return;
             try
             {
-                Database.UpdateUsuario(d.Id, r.Value.usuario, r.Value.nombre, r.Value.rol, r.Value.password);
+                Database.UpdateUsuario(d.Id, r.Value.usuario, r.Value.password, r.Value.nombre, r.Value.rol);
                 Reload();
             }
             catch (Exception ex)

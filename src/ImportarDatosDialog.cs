@@ -51,10 +51,10 @@ internal sealed class ImportarDatosDialog : Form
         Font = Theme.F(9);
         ClientSize = new Size(980, 640);
 
-        var lblAyuda = Theme.Label(L10n.T("Revise la vista previa y ajuste las columnas si es necesario. Esta acción no se puede deshacer."), 9.5f, Theme.Muted, back: Theme.Bg);
+        var lblAyuda = Theme.Label(L10n.T("Revise la vista previa y ajuste las columnas si es necesario. Esta acción no se puede deshacer."), 9.5f, Theme.Muted, bg: Theme.Bg);
         lblAyuda.Location = new Point(16, 12);
         Controls.Add(lblAyuda);
-        var lblArchivo = Theme.Label(L10n.T("Archivo:"), 9, Theme.Text, FontStyle.Bold, back: Theme.Bg);
+        var lblArchivo = Theme.Label(L10n.T("Archivo:"), 9, Theme.Text, FontStyle.Bold, bg: Theme.Bg);
         lblArchivo.Location = new Point(16, 47);
         Controls.Add(lblArchivo);
         _archivoCombo.DropDownStyle = ComboBoxStyle.DropDownList;
@@ -83,7 +83,7 @@ internal sealed class ImportarDatosDialog : Form
         };
         Controls.Add(_archivoCombo);
 
-        var lblSeparador = Theme.Label(L10n.T("Separador:"), 9, Theme.Text, FontStyle.Bold, back: Theme.Bg);
+        var lblSeparador = Theme.Label(L10n.T("Separador:"), 9, Theme.Text, FontStyle.Bold, bg: Theme.Bg);
         lblSeparador.Location = new Point(566, 47);
         Controls.Add(lblSeparador);
         _separadorCombo.DropDownStyle = ComboBoxStyle.DropDownList;
@@ -114,15 +114,15 @@ internal sealed class ImportarDatosDialog : Form
         };
         Controls.Add(_encabezados);
 
-        _lblFilas = Theme.Label("", 8.5f, Theme.Muted, back: Theme.Bg);
+        _lblFilas = Theme.Label("", 8.5f, Theme.Muted, bg: Theme.Bg);
         _lblFilas.Location = new Point(16, 74);
         _lblFilas.AutoSize = true;
         Controls.Add(_lblFilas);
 
-        var lblColumnas = Theme.Label(L10n.T("Columnas"), 9, Theme.Text, FontStyle.Bold, back: Theme.Bg);
+        var lblColumnas = Theme.Label(L10n.T("Columnas"), 9, Theme.Text, FontStyle.Bold, bg: Theme.Bg);
         lblColumnas.Location = new Point(16, 104);
         Controls.Add(lblColumnas);
-        var lblVista = Theme.Label(L10n.T("Vista previa"), 9, Theme.Text, FontStyle.Bold, back: Theme.Bg);
+        var lblVista = Theme.Label(L10n.T("Vista previa"), 9, Theme.Text, FontStyle.Bold, bg: Theme.Bg);
         lblVista.Location = new Point(372, 104);
         Controls.Add(lblVista);
 
@@ -146,7 +146,7 @@ internal sealed class ImportarDatosDialog : Form
         Theme.StyleGrid(_grid);
         Controls.Add(_grid);
 
-        _lblEstado = Theme.Label("", 8.5f, Theme.Muted, FontStyle.Bold, back: Theme.Bg);
+        _lblEstado = Theme.Label("", 8.5f, Theme.Muted, FontStyle.Bold, bg: Theme.Bg);
         _lblEstado.Location = new Point(16, 592);
         _lblEstado.Size = new Size(690, 30);
         _lblEstado.AutoSize = false;
@@ -236,7 +236,7 @@ internal sealed class ImportarDatosDialog : Form
         _cargando = true;
         foreach (var columna in entrada.Conjunto.Columnas)
         {
-            var etiqueta = Theme.Label(columna.Nombre + (columna.Obligatoria ? " *" : ""), 8.5f, Theme.Muted, FontStyle.Bold, back: Theme.Bg);
+            var etiqueta = Theme.Label(columna.Nombre + (columna.Obligatoria ? " *" : ""), 8.5f, Theme.Muted, FontStyle.Bold, bg: Theme.Bg);
             // Con AutoSize y anclada a la izquierda, la etiqueta toma solo la
             // altura del texto y no se extiende sobre el ComboBox contiguo.
             etiqueta.AutoSize = true;

@@ -118,7 +118,7 @@ public class LegajoDialog : Form
 
     private static void AddInfo(TableLayoutPanel table, string text, int col, int row)
     {
-        var lbl = Theme.Label(text, 8.5f, Theme.Muted, parent: Theme.Surface);
+        var lbl = Theme.Label(text, 8.5f, Theme.Muted, bg: Theme.Surface);
         lbl.Dock = DockStyle.Fill;
         lbl.AutoSize = false;
         lbl.TextAlign = ContentAlignment.MiddleLeft;
@@ -232,7 +232,7 @@ public class LegajoDialog : Form
                 // Dates that fail to parse are shown as stored rather than dropped, so the row
                 // count always matches the query result.
                 string fecha = DateTime.TryParse(c.Fecha, out var dt) ? dt.ToString("dd/MM/yyyy") : c.Fecha;
-                grid.Rows.Add(L10n.F("Clase {0}", c.Clase), fecha, c.Presente ? L10n.T("Presente") : L10n.T("Ausente"));
+                grid.Rows.Add(L10n.F("Clase {0}", c.Clase), fecha, c.Presente ? "Presente" : "Ausente");
             }
             grid.ClearSelection();
         }
@@ -292,8 +292,7 @@ public class LegajoDialog : Form
 
         Theme.FillCellBackground(e, e.State.HasFlag(DataGridViewElementStates.Selected));
         string val = e.Value?.ToString() ?? "";
-        // The cell holds the already translated text from Load, so this equality only holds while
-        // the translation of "Presente" is "Presente"; otherwise every row paints red.
+        // The cell holds the Spanish text from Load and is translated only here, for display.
         bool presente = val == "Presente";
         PaintChip(e, L10n.T(val), presente ? Theme.GreenBg : Theme.RedBg, presente ? Theme.Green : Theme.Red);
     }

@@ -7,7 +7,6 @@ namespace App1
     // español (asi siguen estando en el codigo) y se traducen a ingles en tiempo
     // de ejecucion mediante un diccionario español -> inglés. Los datos (nombres de materias,
     // carreras, alumnos) no se traducen: viven en la base de datos.
-    internal enum AppLang { Es, En }
 
     /// <summary>
     /// Spanish strings are the keys. A missing entry is not an error, because T returns the Spanish

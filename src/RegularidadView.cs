@@ -93,7 +93,7 @@ namespace App1 {
             card.Controls.Add(lblTitle);
             // Keeps 68 px on the right of the title free for the icon box placed 46 px from the
             // right edge.
-            Theme.FitCardTitle(lblTitle, card, reserveRight: 68);
+            Theme.FitCardTitle(lblTitle, card, rightReserve: 68);
 
             var iconBox = new RoundedPanel {
                 Size = new Size(32, 32),

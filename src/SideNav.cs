@@ -39,7 +39,7 @@ public class SideNav : UserControl
     /// Rebuilds every button from scratch, so calling it again drops the old buttons and the first
     /// item ends up highlighted.
     /// </summary>
-    public void SetItems((string text, string icon)[] items)
+    public void SetItems(params (string text, string icon)[] items)
     {
         _buttons.Clear();
         Controls.Clear();

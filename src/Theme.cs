@@ -302,6 +302,9 @@ internal static class Theme
     /// <summary>Material icon glyph font, scaled by <see cref="FontScale"/>.</summary>
     public static Font GlyphFont(float size) => new(IconFontFamily, Math.Max(4, size * FontScale));
 
+    /// <summary>Left-aligned cell text drawn at the given point, with no extra padding.</summary>
+    public const TextFormatFlags TextLeft = TextFormatFlags.Left | TextFormatFlags.NoPadding;
+
     public static Label Label(string text, float size, Color color, FontStyle style = FontStyle.Regular, Color? bg = null)
     {
         var l = new Label { Text = text, Font = F(size, style), ForeColor = color, BackColor = bg ?? Surface, AutoSize = true, Margin = new Padding(0) };

@@ -177,4 +177,62 @@ internal static class UiFactory
             Margin = new Padding(3, 0, 3, 0)
         };
     }
+
+    /// <summary>
+    /// Tarjeta de métrica: título, glifo en una caja de color, el valor grande con su indicador al
+    /// lado y una leyenda debajo. Devuelve las etiquetas del valor y del indicador para
+    /// actualizarlas con los datos.
+    /// </summary>
+    public static RoundedPanel StatCard(string title, string iconGlyph, Color iconBg, Color iconFg, string deltaDefault, Color deltaColor, string subtitle, out Label value, out Label delta)
+    {
+        var card = new RoundedPanel { CornerRadius = 10, FillColor = Theme.Surface, BackColor = Theme.Bg, BorderColor = Theme.Border, BorderSize = 1, HoverBorderColor = Theme.PrimaryLight, Margin = new Padding(0), Padding = new Padding(0) };
+
+        var titleLbl = Theme.Label(title, 8.5f, Theme.Muted, bg: Theme.Surface);
+        titleLbl.Location = new Point(14, 12);
+        card.Controls.Add(titleLbl);
+        Theme.FitCardTitle(titleLbl, card, 68);
+
+        var iconBox = new RoundedPanel { Size = new Size(32, 32), CornerRadius = 8, FillColor = iconBg, BackColor = Theme.Surface, Anchor = AnchorStyles.Top | AnchorStyles.Right };
+        var icon = Theme.Glyph(iconGlyph, 12f, iconFg, Color.Transparent);
+        icon.AutoSize = false;
+        icon.Dock = DockStyle.Fill;
+        icon.TextAlign = ContentAlignment.MiddleCenter;
+        iconBox.Controls.Add(icon);
+        iconBox.Location = new Point(card.Width - 46, 12);
+        // At construction the card width is not yet final, so the icon is re-anchored 46 px
+        // from the right edge whenever the card resizes.
+        card.Resize += (_, _) => iconBox.Location = new Point(card.Width - 46, 12);
+        card.Controls.Add(iconBox);
+
+        var valueRow = new FlowLayoutPanel { Location = new Point(10, 36), AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false, BackColor = Theme.Surface, Margin = new Padding(0), Padding = new Padding(0) };
+        value = Theme.Label("", 18f, Theme.Text, FontStyle.Bold, bg: Theme.Surface);
+        value.Margin = new Padding(0, 0, 8, 0);
+        delta = Theme.Label(deltaDefault, 8.5f, deltaColor, FontStyle.Bold, bg: Theme.Surface);
+        delta.Margin = new Padding(0, 9, 0, 0);
+        valueRow.Controls.Add(value);
+        valueRow.Controls.Add(delta);
+        card.Controls.Add(valueRow);
+
+        var sub = Theme.Label(subtitle, 8.5f, Theme.Muted, bg: Theme.Surface);
+        sub.Location = new Point(14, 84);
+        card.Controls.Add(sub);
+        sub.BringToFront();
+        Theme.FitCardSubtitle(sub, card, 28);
+        return card;
+    }
+
+    /// <summary>Fila de tarjetas de igual ancho, con 12 px entre vecinas y los bordes externos al ras.</summary>
+    public static TableLayoutPanel CardRow(params Control[] cards)
+    {
+        var row = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = cards.Length, RowCount = 1, BackColor = Theme.Bg, Margin = new Padding(0), Padding = new Padding(0) };
+        row.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+        for (int i = 0; i < cards.Length; i++)
+        {
+            row.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f / cards.Length));
+            cards[i].Dock = DockStyle.Fill;
+            cards[i].Margin = new Padding(i == 0 ? 0 : 6, 0, i == cards.Length - 1 ? 0 : 6, 0);
+            row.Controls.Add(cards[i], i, 0);
+        }
+        return row;
+    }
 }

@@ -96,14 +96,14 @@ public class UsuarioDialog : Form
     /// Returns null when the dialog is cancelled or closed; otherwise the name and user are trimmed
     /// and the role is the fixed key "admin" or "profesor".
     /// </summary>
-    public static (string nombre, string usuario, string? clave, string rolNombre)? Show(
-        IWin32Window owner, bool isEdit, Usuario? existing)
+    public static (string nombre, string usuario, string? password, string rol)? Show(
+        IWin32Window owner, bool editing, Usuario? existing = null)
     {
-        using var dlg = new UsuarioDialog(isEdit, existing);
+        using var dlg = new UsuarioDialog(editing, existing);
         if (dlg.ShowDialog(owner) != DialogResult.OK) return null;
         // A blank password in edit mode comes back as null, meaning "keep the current one".
         // Otherwise the text is returned as typed, untrimmed.
-        string? clave = dlg._clave.Text.Trim().Length == 0 && isEdit ? null : dlg._clave.Text;
+        string? clave = dlg._clave.Text.Trim().Length == 0 && editing ? null : dlg._clave.Text;
         return (dlg._nombre.Text.Trim(), dlg._usuario.Text.Trim(), clave,
             dlg._rol.SelectedIndex == 1 ? "admin" : "profesor");
     }
