@@ -1,0 +1,49 @@
+using System.Reflection;
+
+namespace App1.Tests;
+
+/// <summary>Drives the program's own forms as a user would: finds controls, clicks, and answers
+/// the modal dialogs that a click opens.</summary>
+internal static class Ui
+{
+    public static IEnumerable<Control> Todos(Control raiz) =>
+        raiz.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Todos(c)));
+
+    public static T Buscar<T>(Control raiz, Func<T, bool>? filtro = null) where T : Control =>
+        Todos(raiz).OfType<T>().First(c => filtro == null || filtro(c));
+
+    public static RoundedButton Boton(Control raiz, string texto) => Buscar<RoundedButton>(raiz, b => b.Text == texto);
+
+    public static void Clic(Control c) =>
+        typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(c, new object[] { EventArgs.Empty });
+
+    /// <summary>
+    /// Runs the action on the next visible form of type T, from inside the modal loop that the
+    /// caller is about to start.
+    /// </summary>
+    public static void Responder<T>(Action<T> accion) where T : Form
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            var form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+            if (form == null) return;
+            timer.Stop();
+            timer.Dispose();
+            accion(form);
+        };
+        timer.Start();
+    }
+
+    /// <summary>Answers the next message box with the given result and returns its text.</summary>
+    public static Func<string> ResponderMensaje(DialogResult respuesta = DialogResult.OK)
+    {
+        string texto = "";
+        Responder<Form>(f =>
+        {
+            texto = (string)f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(f);
+            f.DialogResult = respuesta;
+        });
+        return () => texto;
+    }
+}
