@@ -154,8 +154,9 @@ public class AsistenciaDialog : Form
         ActualizarPresentes();
     }
 
+    /// <summary>The rows filled so far: a row gets its student id right after it is added.</summary>
     private IEnumerable<(int idAlumno, bool presente)> Registros() =>
-        _grid.Rows.Cast<DataGridViewRow>().Select(r => ((int)r.Tag, r.Cells["presente"].Value is true));
+        from DataGridViewRow r in _grid.Rows where r.Tag is int select ((int)r.Tag, r.Cells["presente"].Value is true);
 
     private void ActualizarPresentes()
     {

@@ -473,7 +473,7 @@ namespace App1 {
                 // paragraph; placeholders {5}/{6} and {7} are present, total and percent.
                 var parrafos = new List<string> {
                         L10n.F("Se hace constar que el alumno **{0}**, con DNI **{1}**, en la materia **{2}** de la carrera **{3}**, reviste la condición de **{4}**, con una asistencia de **{5}/{6} clases ({7}%)** y un promedio de **{8}**.",
-                            row.Apellido + ", " + row.Nombre, row.Dni, row.Materia, carreraNombre, row.Condicion,
+                            row.Apellido + ", " + row.Nombre, row.Dni, row.Materia, carreraNombre, L10n.T(row.Condicion),
                             row.ClasesPresentes, row.ClasesTotales, row.Presentismo, row.Promedio.ToString("0.0")),
                     };
                 if (correLibres.Count > 0) {
