@@ -21,12 +21,12 @@ internal static class Ui
     /// Runs the action on the next visible form of type T, from inside the modal loop that the
     /// caller is about to start.
     /// </summary>
-    public static void Responder<T>(Action<T> accion) where T : Form
+    public static void Responder<T>(Action<T> accion, Func<T, bool>? cual = null) where T : Form
     {
         var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += (_, _) =>
         {
-            var form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+            var form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && (cual == null || cual(f)));
             if (form == null) return;
             timer.Stop();
             timer.Dispose();
@@ -43,7 +43,20 @@ internal static class Ui
         {
             texto = (string)f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(f);
             f.DialogResult = respuesta;
-        });
+        }, f => f.GetType().Name == "MessageBoxForm");
         return () => texto;
+    }
+}
+
+internal static class Menu
+{
+    /// <summary>Clicks Archivo › … in the main window's top bar, by the menu texts.</summary>
+    public static void Archivo(Form1 form, params string[] ruta)
+    {
+        var barra = Ui.Buscar<TopBar>(form);
+        var items = (ToolStripItem[])typeof(TopBar).GetMethod("BuildArchivoMenu", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(barra, null);
+        var item = items.OfType<ToolStripMenuItem>().First(i => i.Text == ruta[0]);
+        foreach (var texto in ruta.Skip(1)) item = item.DropDownItems.OfType<ToolStripMenuItem>().First(i => i.Text == texto);
+        item.PerformClick();
     }
 }
