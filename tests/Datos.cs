@@ -22,10 +22,14 @@ internal static class Datos
     /// <summary>A fresh database and settings file, as on the program's first start.</summary>
     public static void Nueva()
     {
+        // A main window left by an earlier test rebuilds itself on a language change, so the
+        // language goes back before its database does.
+        L10n.Set(AppLang.Es);
+        Theme.ApplyTheme(false, new Control());
+        Theme.FontScale = 1f;
         SqliteConnection.ClearAllPools();
         var dir = Path.GetDirectoryName(Database.DbPath)!;
         if (Directory.Exists(dir)) Directory.Delete(dir, true);
-        L10n.Set(AppLang.Es);
         Database.Initialize();
         Database.RecalcularTodas();
     }
