@@ -342,7 +342,8 @@ internal static class Theme
         g.BackgroundColor = Surface;
         g.BorderStyle = BorderStyle.None;
         g.AllowUserToAddRows = false; g.AllowUserToDeleteRows = false; g.AllowUserToResizeRows = false;
-        g.ReadOnly = true;
+        // Only a new grid starts read-only: a restyle keeps the cells that its view made editable.
+        if (g.Columns.Count == 0) g.ReadOnly = true;
         g.RowHeadersVisible = false;
         g.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
         g.MultiSelect = false;

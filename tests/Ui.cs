@@ -14,8 +14,12 @@ internal static class Ui
 
     public static RoundedButton Boton(Control raiz, string texto) => Buscar<RoundedButton>(raiz, b => b.Text == texto);
 
-    public static void Clic(Control c) =>
-        typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(c, new object[] { EventArgs.Empty });
+    public static void Clic(Control c, string evento = "OnClick") =>
+        typeof(Control).GetMethod(evento, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(c, new object[] { EventArgs.Empty });
+
+    /// <summary>Types the text into the next PromptDialog and accepts it.</summary>
+    public static void Escribir(string texto) =>
+        Responder<PromptDialog>(d => { Buscar<TextBox>(d).Text = texto; Clic(Boton(d, "Aceptar")); });
 
     /// <summary>
     /// Runs the action on the next visible form of type T, from inside the modal loop that the
