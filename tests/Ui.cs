@@ -55,10 +55,15 @@ internal static class Ui
 internal static class Menu
 {
     /// <summary>Clicks Archivo › … in the main window's top bar, by the menu texts.</summary>
-    public static void Archivo(Form1 form, params string[] ruta)
+    public static void Archivo(Form1 form, params string[] ruta) => Elegir(form, "BuildArchivoMenu", ruta);
+
+    /// <summary>Clicks Ayuda › … in the main window's top bar.</summary>
+    public static void Ayuda(Form1 form, string texto) => Elegir(form, "BuildAyudaMenu", new[] { texto });
+
+    static void Elegir(Form1 form, string menu, string[] ruta)
     {
         var barra = Ui.Buscar<TopBar>(form);
-        var items = (ToolStripItem[])typeof(TopBar).GetMethod("BuildArchivoMenu", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(barra, null);
+        var items = (ToolStripItem[])typeof(TopBar).GetMethod(menu, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(barra, null);
         var item = items.OfType<ToolStripMenuItem>().First(i => i.Text == ruta[0]);
         foreach (var texto in ruta.Skip(1)) item = item.DropDownItems.OfType<ToolStripMenuItem>().First(i => i.Text == texto);
         item.PerformClick();
