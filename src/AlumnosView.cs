@@ -276,15 +276,7 @@ namespace App1
         {
             if (e.RowIndex < 0 || e.ColumnIndex < 0) return;
             string col = _grid.Columns[e.ColumnIndex].Name;
-            var rc = e.CellBounds;
-            if (col == "alumno")
-            {
-                Theme.FillCellBackground(e, e.State.HasFlag(DataGridViewElementStates.Selected));
-                var parts = (e.Value?.ToString() ?? "").Split('\n');
-                TextRenderer.DrawText(e.Graphics, parts[0], Theme.F(9, FontStyle.Bold), new Point(rc.X + 6, rc.Y + 6), Theme.Text, Theme.TextLeft);
-                if (parts.Length > 1) TextRenderer.DrawText(e.Graphics, parts[1], Theme.F(8), new Point(rc.X + 6, rc.Y + 24), Theme.Muted, Theme.TextLeft);
-                e.Handled = true;
-            }
+            if (col == "alumno") Theme.PaintTwoLineCell(e);
             else if (col == "estado")
             {
                 // The stored Spanish value picks the colours and is translated only for display.
@@ -293,14 +285,7 @@ namespace App1
                     : estado == "Condicional" ? (Theme.AmberBg, Theme.Amber) : (Theme.RedBg, Theme.Red);
                 Theme.PaintStatusChip(e, L10n.T(estado), bg, fg);
             }
-            else if (col == "acciones")
-            {
-                Theme.FillCellBackground(e, e.State.HasFlag(DataGridViewElementStates.Selected));
-                using var glyph = Theme.GlyphFont(11f);
-                int x = Theme.ActionIconLayout(rc.Width, 1, 16, 12)[0];
-                TextRenderer.DrawText(e.Graphics, "\uE5D4", glyph, new Point(rc.X + x, rc.Y + (rc.Height - 16) / 2), Theme.Muted, Theme.TextLeft);
-                e.Handled = true;
-            }
+            else if (col == "acciones") Theme.PaintActionsCell(e);
         }
     }
 }

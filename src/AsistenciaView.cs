@@ -333,24 +333,7 @@ namespace App1
             bool selected = e.State.HasFlag(DataGridViewElementStates.Selected);
             var rc = e.CellBounds;
 
-            if (col == "alumno")
-            {
-                Theme.FillCellBackground(e, selected);
-                // A missing value is treated as an empty string, so the split always yields at
-                // least one part.
-                var parts = (e.Value?.ToString() ?? "").Split('\n');
-                TextRenderer.DrawText(g, parts.Length > 0 ? parts[0] : "", Theme.F(9, FontStyle.Bold), new Point(rc.X + 6, rc.Y + 8), Theme.Text, TextFormatFlags.NoPadding);
-                if (parts.Length > 1) TextRenderer.DrawText(g, parts[1], Theme.F(8), new Point(rc.X + 6, rc.Y + 25), Theme.Muted, TextFormatFlags.NoPadding);
-                e.Handled = true; return;
-            }
-            if (col == "asistencia")
-            {
-                Theme.FillCellBackground(e, selected);
-                var parts = (e.Value?.ToString() ?? "").Split('\n');
-                TextRenderer.DrawText(g, parts.Length > 0 ? parts[0] : "", Theme.F(9, FontStyle.Bold), new Point(rc.X + 6, rc.Y + 8), Theme.Text, TextFormatFlags.NoPadding);
-                if (parts.Length > 1) TextRenderer.DrawText(g, parts[1], Theme.F(8), new Point(rc.X + 6, rc.Y + 25), Theme.Muted, TextFormatFlags.NoPadding);
-                e.Handled = true; return;
-            }
+            if (col == "alumno" || col == "asistencia") { Theme.PaintTwoLineCell(e); return; }
             if (col == "presentismo")
             {
                 Theme.FillCellBackground(e, selected);
@@ -381,14 +364,7 @@ namespace App1
                 TextRenderer.DrawText(g, e.Value?.ToString() ?? "", Theme.F(9), new Rectangle(rc.X + 6, rc.Y, rc.Width - 12, rc.Height), Theme.Muted, TextFormatFlags.VerticalCenter);
                 e.Handled = true; return;
             }
-            if (col == "acciones")
-            {
-                Theme.FillCellBackground(e, selected);
-                using var glyph = Theme.GlyphFont(11f);
-                int w = Theme.ActionIconLayout(rc.Width, 1, 16, 12)[0];
-                TextRenderer.DrawText(g, "\uE5D4", glyph, new Point(rc.X + w, rc.Y + (rc.Height - 16) / 2), Theme.Muted, TextFormatFlags.NoPadding);
-                e.Handled = true;
-            }
+            if (col == "acciones") Theme.PaintActionsCell(e);
         }
     }
 }

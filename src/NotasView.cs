@@ -226,14 +226,7 @@ namespace App1
             if (e.RowIndex < 0 || e.ColumnIndex < 0) return;
             string col = _grid.Columns[e.ColumnIndex].Name;
             var rc = e.CellBounds;
-            if (col == "alumno")
-            {
-                Theme.FillCellBackground(e, e.State.HasFlag(DataGridViewElementStates.Selected));
-                var parts = (e.Value?.ToString() ?? "").Split('\n');
-                TextRenderer.DrawText(e.Graphics, parts[0], Theme.F(9, FontStyle.Bold), new Point(rc.X + 6, rc.Y + 6), Theme.Text, Theme.TextLeft);
-                if (parts.Length > 1) TextRenderer.DrawText(e.Graphics, parts[1], Theme.F(8), new Point(rc.X + 6, rc.Y + 24), Theme.Muted, Theme.TextLeft);
-                e.Handled = true;
-            }
+            if (col == "alumno") Theme.PaintTwoLineCell(e);
             else if (col == "promedio")
             {
                 // Same cut points as the grades: 7 promotes, 4 passes.
@@ -243,14 +236,7 @@ namespace App1
                 TextRenderer.DrawText(e.Graphics, e.Value?.ToString() ?? "", Theme.F(9.5f, FontStyle.Bold), new Rectangle(rc.X + 6, rc.Y, rc.Width - 12, rc.Height), color, TextFormatFlags.VerticalCenter);
                 e.Handled = true;
             }
-            else if (col == "acciones")
-            {
-                Theme.FillCellBackground(e, e.State.HasFlag(DataGridViewElementStates.Selected));
-                using var glyph = Theme.GlyphFont(11f);
-                int x = Theme.ActionIconLayout(rc.Width, 1, 16, 12)[0];
-                TextRenderer.DrawText(e.Graphics, "\uE5D4", glyph, new Point(rc.X + x, rc.Y + (rc.Height - 16) / 2), Theme.Muted, Theme.TextLeft);
-                e.Handled = true;
-            }
+            else if (col == "acciones") Theme.PaintActionsCell(e);
         }
     }
 }

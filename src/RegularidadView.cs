@@ -502,19 +502,10 @@ namespace App1 {
             var r = e.CellBounds;
 
             switch (col) {
-                case "alumno": {
-                    Theme.FillCellBackground(e, sel);
-                    // A null value paints as an empty first line instead of throwing.
-                    var lines = (e.Value?.ToString() ?? "").Split('\n');
-                    TextRenderer.DrawText(g, lines.Length > 0 ? lines[0] : "", Theme.F(9f, FontStyle.Bold),
-                        new Point(r.X + 6, r.Y + 8), Theme.Text, Theme.TextLeft);
-                    if (lines.Length > 1) {
-                        TextRenderer.DrawText(g, lines[1], Theme.F(8f, FontStyle.Regular),
-                            new Point(r.X + 6, r.Y + 25), Theme.Muted, Theme.TextLeft);
-                    }
-                    e.Handled = true;
+                case "alumno":
+                case "asistencia":
+                    Theme.PaintTwoLineCell(e);
                     break;
-                }
                 case "condicion": {
                     var cond = e.Value?.ToString() ?? "";
                     Color bg, fg;
@@ -535,19 +526,6 @@ namespace App1 {
                         icon = "\uE5CA";
                     }
                     Theme.PaintStatusChip(e, L10n.T(cond), bg, fg, icon);
-                    break;
-                }
-                case "asistencia": {
-                    Theme.FillCellBackground(e, sel);
-                    var lines = (e.Value?.ToString() ?? "").Split('\n');
-                    int x = r.X + 6;
-                    TextRenderer.DrawText(g, lines.Length > 0 ? lines[0] : "", Theme.F(9f, FontStyle.Bold),
-                        new Point(x, r.Y + 8), Theme.Text, Theme.TextLeft);
-                    if (lines.Length > 1) {
-                        TextRenderer.DrawText(g, lines[1], Theme.F(8f, FontStyle.Regular),
-                            new Point(x, r.Y + 25), Theme.Muted, Theme.TextLeft);
-                    }
-                    e.Handled = true;
                     break;
                 }
                 case "presentismo": {
@@ -626,19 +604,9 @@ namespace App1 {
                     e.Handled = true;
                     break;
                 }
-                case "acciones": {
-                    Theme.FillCellBackground(e, sel);
-                    // The glyph font is created per painted cell and disposed here.
-                    using (var font = Theme.GlyphFont(11f)) {
-                        const int iconSize = 16;
-                        // Asks the layout helper for one icon and uses its x offset, so the dots
-                        // line up with other grids that use the same helper.
-                        int bx = Theme.ActionIconLayout(r.Width, 1, iconSize, 12)[0];
-                        TextRenderer.DrawText(g, "\uE5D4", font, new Point(r.X + bx, r.Y + (r.Height - iconSize) / 2), Theme.Muted, Theme.TextLeft);
-                        e.Handled = true;
-                    }
+                case "acciones":
+                    Theme.PaintActionsCell(e);
                     break;
-                }
             }
         }
     }

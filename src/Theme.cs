@@ -409,6 +409,33 @@ internal static class Theme
         e.Graphics.FillRectangle(bg, e.CellBounds);
     }
 
+    /// <summary>
+    /// Two lines joined by '\n': the first in bold, the second muted below it. A missing value
+    /// is treated as an empty string, so the split always yields at least one part.
+    /// </summary>
+    public static void PaintTwoLineCell(DataGridViewCellPaintingEventArgs e)
+    {
+        FillCellBackground(e, e.State.HasFlag(DataGridViewElementStates.Selected));
+        var r = e.CellBounds;
+        var lines = (e.Value?.ToString() ?? "").Split('\n');
+        TextRenderer.DrawText(e.Graphics, lines[0], F(9f, FontStyle.Bold), new Point(r.X + 6, r.Y + 8), Text, TextLeft);
+        if (lines.Length > 1) TextRenderer.DrawText(e.Graphics, lines[1], F(8f), new Point(r.X + 6, r.Y + 25), Muted, TextLeft);
+        e.Handled = true;
+    }
+
+    /// <summary>The row's actions glyph, placed by <see cref="ActionIconLayout"/> like the other grids.</summary>
+    public static void PaintActionsCell(DataGridViewCellPaintingEventArgs e)
+    {
+        FillCellBackground(e, e.State.HasFlag(DataGridViewElementStates.Selected));
+        var r = e.CellBounds;
+        // The glyph font is created per painted cell and disposed here.
+        using var glyph = GlyphFont(11f);
+        const int iconSize = 16;
+        int x = ActionIconLayout(r.Width, 1, iconSize, 12)[0];
+        TextRenderer.DrawText(e.Graphics, "\uE5D4", glyph, new Point(r.X + x, r.Y + (r.Height - iconSize) / 2), Muted, TextLeft);
+        e.Handled = true;
+    }
+
     /// <summary>Rounded status pill.</summary>
     public static void PaintStatusChip(DataGridViewCellPaintingEventArgs e, string val, Color bg, Color fg, string? icon = null)
     {
