@@ -96,7 +96,7 @@ public class AsistenciaDialog : Form
     }
 
     /// <summary>True when the class was saved; Cancelar writes nothing and gives false.</summary>
-    public static bool Show(IWin32Window owner)
+    public new static bool Show(IWin32Window owner)
     {
         using var dlg = new AsistenciaDialog();
         return dlg.ShowDialog(owner) == DialogResult.OK;
