@@ -11,7 +11,9 @@ internal static class Database
 {
     public static string DbPath { get; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EduGestor", "edugestor.db");
 
-    public static string ConnectionString => $"Data Source={DbPath}";
+    // SQLite enforces foreign keys per connection, so every connection turns them on: the deletes
+    // rely on the schema's ON DELETE CASCADE for the rows that they don't delete themselves.
+    public static string ConnectionString => $"Data Source={DbPath};Foreign Keys=True";
 
     public static void Initialize()
     {

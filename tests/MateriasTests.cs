@@ -1,3 +1,5 @@
+using Microsoft.Data.Sqlite;
+
 namespace App1.Tests;
 
 public class MateriasTests
@@ -61,5 +63,33 @@ public class MateriasTests
         Ui.Clic(Ui.Boton(vista, "Eliminar carrera"));
         Assert.DoesNotContain(Database.GetCarrerasConId(), c => c.id == idCarrera);
         Assert.Empty(Database.GetMaterias(idCarrera));
+    }
+
+    [Fact]
+    public void BorrarUnDocenteOUnaMateriaBorraSusFilasAunqueOtraConexionEsteAbierta()
+    {
+        Datos.Nueva();
+        // A reader in progress holds a pooled connection, so the deletes below open new ones.
+        using var otra = new SqliteConnection(Database.ConnectionString);
+        otra.Open();
+        long Filas(string sql, int id)
+        {
+            using var cmd = otra.CreateCommand();
+            cmd.CommandText = sql;
+            cmd.Parameters.AddWithValue("$id", id);
+            return (long)cmd.ExecuteScalar()!;
+        }
+        int docente = Database.AddUsuario("ldiaz", "clave1", "Laura Díaz", "profesor");
+        int matematica = Datos.MateriaId("Matemática");
+        Database.SetMateriasProfesor(docente, new[] { matematica, Datos.MateriaId("Programación I") });
+        int alumno = Datos.AlumnoNuevo("30111222", "Gómez", "Tecnicatura Superior en Desarrollo de Software");
+        Database.SaveAsistencia(1, "2026-03-10", matematica, new[] { (alumno, true) });
+
+        Database.DeleteUsuario(docente);
+        Assert.Equal(0, Filas("SELECT COUNT(*) FROM profesor_materias WHERE id_profesor = $id;", docente));
+        Assert.Equal(1, Filas("SELECT COUNT(*) FROM alumno_materias WHERE id_materia = $id;", matematica));
+        Database.DeleteMateria(matematica);
+        Assert.Equal(0, Filas("SELECT COUNT(*) FROM alumno_materias WHERE id_materia = $id;", matematica));
+        Assert.Equal(0, Filas("SELECT COUNT(*) FROM asistencia WHERE id_materia = $id;", matematica));
     }
 }
