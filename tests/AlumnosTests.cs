@@ -69,11 +69,6 @@ public class AlumnosTests
 
         CertificadoPdf.Guardar(ruta, L10n.T("Constancia de Alumno Regular"), AlumnosView.DatosCertificado(alumno), AlumnosView.ParrafosCertificado(alumno), "Córdoba");
 
-        var texto = Pdf.Texto(ruta);
-        Assert.Contains("Constancia de Alumno Regular", texto);
-        Assert.Contains("Gomez, Test", texto);
-        Assert.Contains("DNI 30111222", texto);
-        Assert.Contains("Profesorado de Educación Primaria", texto);
-        Assert.DoesNotContain("**", texto);
+        Pdf.Dice(ruta, "Constancia de Alumno Regular", "Gomez, Test", "DNI 30111222", "Profesorado de Educación Primaria");
     }
 }

@@ -39,6 +39,13 @@ internal static class Ui
         timer.Start();
     }
 
+    /// <summary>Types the path into the next save dialog (Mono's own file dialog) and saves.</summary>
+    public static void GuardarComo(string ruta) => Responder<Form>(f =>
+    {
+        Buscar<ComboBox>(f, c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = ruta;
+        Buscar<Button>(f, b => b.Text == "Save").PerformClick();
+    }, f => f.GetType().Name == "DialogForm");
+
     /// <summary>Answers the next message box with the given result and returns its text.</summary>
     public static Func<string> ResponderMensaje(DialogResult respuesta = DialogResult.OK)
     {
