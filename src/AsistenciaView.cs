@@ -19,6 +19,7 @@ namespace App1
         private RoundedPanel _clasesWrap = null!;
         private Label _clasesLbl = null!;
         private bool _updatingClases;
+        private ContextMenuStrip? _menu;
         private TableLayoutPanel _cardLayout = null!;
 
         public AsistenciaView()
@@ -318,7 +319,9 @@ namespace App1
             if (_grid.Columns[e.ColumnIndex].Name != "acciones") return;
             if (_grid.Rows[e.RowIndex].Tag is not int id) return;
             var rect = _grid.GetCellDisplayRectangle(e.ColumnIndex, e.RowIndex, false);
-            var menu = new ContextMenuStrip { Font = Theme.F(9) };
+            // Only the latest actions menu is kept; the one before it is disposed.
+            _menu?.Dispose();
+            var menu = _menu = new ContextMenuStrip { Font = Theme.F(9) };
             menu.ShowImageMargin = false;
             menu.Items.Add(L10n.T("Ver legajo completo")).Click += (_, _) => LegajoDialog.Show(this, id);
             // The menu opens just below the left edge of the clicked actions cell.

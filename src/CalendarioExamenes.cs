@@ -259,9 +259,10 @@ namespace App1
         private void RebuildGrilla()
         {
             _grilla.SuspendLayout();
-            // Clearing and recreating all 42 cells also drops the old cells' tooltips. Only days
-            // with exams get a new one.
-            _grilla.Controls.Clear();
+            // The old cells' tooltips are dropped and the cells disposed before all 42 are
+            // recreated. Only days with exams get a new tooltip.
+            _tip.RemoveAll();
+            while (_grilla.Controls.Count > 0) _grilla.Controls[0].Dispose();
             var primerDiaMes = _mesVisible;
             int offset = ((int)primerDiaMes.DayOfWeek + 6) % 7; // lunes = 0
             var inicioGrilla = primerDiaMes.AddDays(-offset);

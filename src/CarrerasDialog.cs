@@ -205,9 +205,16 @@ public class CarrerasDialog : Form
 
         if (MessageBox.Show(this, L10n.F("¿Eliminar la carrera \"{0}\" y sus materias?", name),
                 L10n.T("Confirmar"), MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
-        Database.DeleteCarrera(id.Value);
-        _changed = true;
-        LoadCarreras();
+        try
+        {
+            Database.DeleteCarrera(id.Value);
+            _changed = true;
+            LoadCarreras();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, L10n.T("No se pudo eliminar: ") + ex.Message, L10n.T("Error"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
     }
 
     void GestionarMaterias()

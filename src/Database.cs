@@ -902,7 +902,7 @@ internal static class Database
         {
             var presentes = r.GetInt32(7);
             var totales = r.GetInt32(8);
-            list.Add(new Regularidad { Id = r.GetInt32(0), AlumnoId = r.GetInt32(1), Legajo = r.GetString(2), Apellido = r.GetString(3), Nombre = r.GetString(4), Dni = r.GetString(5), Condicion = r.GetString(6), ClasesPresentes = presentes, ClasesTotales = totales, PromedioNotas = r.GetDouble(9), Habilitado = r.GetBoolean(10), Presentismo = (int)Math.Round(presentes / (double)totales * 100) });
+            list.Add(new Regularidad { Id = r.GetInt32(0), AlumnoId = r.GetInt32(1), Legajo = r.GetString(2), Apellido = r.GetString(3), Nombre = r.GetString(4), Dni = r.GetString(5), Condicion = r.GetString(6), ClasesPresentes = presentes, ClasesTotales = totales, PromedioNotas = r.GetDouble(9), Habilitado = r.GetBoolean(10), Presentismo = totales > 0 ? (int)Math.Round(presentes / (double)totales * 100) : 0 });
         }
         return list;
     }
@@ -1048,14 +1048,14 @@ internal static class Database
                           WHEN MIN(n.nota) < 4 THEN 'Libre'
                           WHEN MIN(n.nota) >= 7 THEN 'Promocionado'
                           ELSE 'Regular' END AS condicion,
-                     COALESCE(SUM(att.presente), 0) AS presentes,
-                     COALESCE(NULLIF((SELECT clases_totales FROM materias WHERE id = m.id), 0), COUNT(att.id)) AS totales,
+                     COALESCE((SELECT SUM(presente) FROM asistencia att WHERE att.id_alumno = en.id_alumno AND att.id_materia = en.id_materia), 0) AS presentes,
+                     COALESCE(NULLIF((SELECT clases_totales FROM materias WHERE id = m.id), 0),
+                              (SELECT COUNT(*) FROM asistencia att WHERE att.id_alumno = en.id_alumno AND att.id_materia = en.id_materia)) AS totales,
                      COALESCE(AVG(n.nota), 0) AS promedio, m.anio AS anio
               FROM alumno_materias en
               JOIN alumnos a ON a.id = en.id_alumno
               JOIN materias m ON m.id = en.id_materia
               LEFT JOIN notas n ON n.id_alumno = en.id_alumno AND n.id_materia = en.id_materia
-              LEFT JOIN asistencia att ON att.id_alumno = en.id_alumno AND att.id_materia = en.id_materia
               WHERE ($s = '' OR a.apellido LIKE '%' || $s || '%' OR a.nombre LIKE '%' || $s || '%'
                      OR a.dni LIKE '%' || $s || '%' OR a.legajo LIKE '%' || $s || '%')
               GROUP BY en.id_alumno, en.id_materia)
@@ -1088,7 +1088,7 @@ internal static class Database
         conn.Open();
         using var cmd = conn.CreateCommand();
         // This mirrors the grouping and CASE of GetRegularidadMaterias without the attendance
-        // join, so paging totals match the listed rows.
+        // columns, so paging totals match the listed rows.
         cmd.CommandText = """
             SELECT COUNT(*) FROM (
               SELECT a.id, m.id,

@@ -275,10 +275,17 @@ namespace App1
             if (MessageBox.Show(this, L10n.F("¿Eliminar el usuario \"{0}\"?", d.Nombre),
                 L10n.T("Confirmar"), MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
 
-            // Runs only after the user confirms. It has no try/catch, so a database error here is
-            // not turned into a message.
-            Database.DeleteUsuario(d.Id);
-            Reload();
+            // Runs only after the user confirms. A database error here is shown in a message.
+            try
+            {
+                Database.DeleteUsuario(d.Id);
+                Reload();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, L10n.T("No se pudo eliminar: ") + ex.Message,
+                    L10n.T("Error"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         }
 
         void GestionarMaterias()

@@ -71,9 +71,9 @@ namespace App1
 
         private void BuildViews()
         {
-            // Every rebuild replaces all views and the dashboard. Handlers are attached again to
-            // the new instances.
-            contentPanel.Controls.Clear();
+            // Every rebuild disposes and replaces all views and the dashboard. Handlers are attached
+            // again to the new instances.
+            while (contentPanel.Controls.Count > 0) contentPanel.Controls[0].Dispose();
 
             _dashboard = new DashboardView
             {
@@ -146,6 +146,9 @@ namespace App1
             // L10n.Changed is a static event. Without this unsubscribe, a closed form would keep
             // being rebuilt on every language change.
             L10n.Changed -= OnLanguageChanged;
+            // The timers would keep a closed form alive and refreshing its dashboard.
+            _fadeTimer?.Dispose();
+            _liveTimer?.Dispose();
             // Salir definitivo: cierra también el login
             if (!_logoutRequested) DialogResult = DialogResult.OK;
         }
@@ -453,6 +456,7 @@ namespace App1
             // the index must be read first.
             int idx = _currentNav;
             BuildViews();
+            Theme.ApplyTheme(Theme.IsDark, this);
             topBar1.Configure(_usuario.Nombre, _usuario.RolLabel);
             ConfigureForRole();
             OnNavChanged(idx);

@@ -68,7 +68,7 @@ namespace App1
 
         private void Rebuild()
         {
-            _pages.Controls.Clear();
+            while (_pages.Controls.Count > 0) _pages.Controls[0].Dispose();
             _pages.Controls.Add(PageButton(L10n.T("Anterior"), false, GoPrev));
             if (_pageCount <= 7)
             {

@@ -221,6 +221,8 @@ internal sealed class ImportarDatosDialog : Form
         catch (Exception ex)
         {
             MessageBox.Show(this, ex.Message, L10n.T("Error"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+            // The separator and header controls go back to the values of the data that is kept.
+            CargarEntrada();
         }
     }
 
@@ -228,7 +230,7 @@ internal sealed class ImportarDatosDialog : Form
     {
         var entrada = _entradas[_indice];
         _tablaMapa.SuspendLayout();
-        _tablaMapa.Controls.Clear();
+        while (_tablaMapa.Controls.Count > 0) _tablaMapa.Controls[0].Dispose();
         _tablaMapa.RowStyles.Clear();
         _tablaMapa.RowCount = 0;
         // Keeps each new combo's SelectedIndexChanged from writing to Mapeo while its initial

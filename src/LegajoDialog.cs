@@ -299,7 +299,7 @@ public class LegajoDialog : Form
 
     private static void PaintChip(DataGridViewCellPaintingEventArgs e, string val, Color bg, Color fg)
     {
-        var font = Theme.F(8f, FontStyle.Bold);
+        using var font = Theme.F(8f, FontStyle.Bold);
         var textSize = TextRenderer.MeasureText(val, font);
         var cell = e.CellBounds;
         // The chip is text width plus 7 px on each side, capped so it keeps 6 px clear at both

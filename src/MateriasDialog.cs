@@ -219,8 +219,15 @@ public class MateriasDialog : Form
         var confirm = MessageBox.Show(this, L10n.T("¿Eliminar esta materia?\nTambién se borrarán las notas y correlativas asociadas."),
             L10n.T("Confirmar"), MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
         if (confirm != DialogResult.Yes) return;
-        Database.DeleteMateria(id.Value);
-        LoadMaterias();
+        try
+        {
+            Database.DeleteMateria(id.Value);
+            LoadMaterias();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, L10n.T("No se pudo eliminar: ") + ex.Message, L10n.T("Error"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
     }
 
     private void GestionarCorrelativas()

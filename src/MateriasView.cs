@@ -435,11 +435,9 @@ public class MateriasView : UserControl
         }
         if (MessageBox.Show(this, L10n.F("¿Eliminar la carrera \"{0}\" y sus materias?", nombre),
                 L10n.T("Confirmar"), MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
-        // Unlike add and edit, this call is not wrapped in a try. Any exception from the delete
-        // reaches the caller.
-        Database.DeleteCarrera(id);
-        CargarCarreras();
-        CarrerasChanged?.Invoke();
+        // As with add and edit, a failed delete is reported in a message.
+        try { Database.DeleteCarrera(id); CargarCarreras(); CarrerasChanged?.Invoke(); }
+        catch (Exception ex) { MessageBox.Show(this, L10n.T("No se pudo eliminar: ") + ex.Message, L10n.T("Error"), MessageBoxButtons.OK, MessageBoxIcon.Error); }
     }
 
     // ---------- Materias ----------
@@ -479,8 +477,8 @@ public class MateriasView : UserControl
         if (id == null) return;
         if (MessageBox.Show(this, L10n.T("¿Eliminar esta materia?\nTambién se borrarán las notas y correlativas asociadas."),
                 L10n.T("Confirmar"), MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
-        Database.DeleteMateria(id.Value);
-        Reload();
+        try { Database.DeleteMateria(id.Value); Reload(); }
+        catch (Exception ex) { MessageBox.Show(this, L10n.T("No se pudo eliminar: ") + ex.Message, L10n.T("Error"), MessageBoxButtons.OK, MessageBoxIcon.Error); }
     }
 
     // ---------- Correlativas ----------

@@ -640,7 +640,7 @@ public class NotasAlumnoDialog : Form
 
             var traducido = L10n.T(text);
             var g = e.Graphics;
-            var font = Theme.F(8f, FontStyle.Bold);
+            using var font = Theme.F(8f, FontStyle.Bold);
             var sz = TextRenderer.MeasureText(traducido, font);
             // The pill width is capped to the cell, less 12 px of margin, so long translated
             // labels are clipped instead of overflowing.

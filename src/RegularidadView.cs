@@ -20,6 +20,7 @@ namespace App1 {
 
         DataGridView _grid;
         GridPager _pager;
+        ContextMenuStrip _menu;
         readonly List<(Label value, Label delta)> _stats = new List<(Label, Label)>();
         string _search = "";
 
@@ -405,7 +406,9 @@ namespace App1 {
         }
 
         void ShowAccionesMenu(Point screenPos, int alumnoId) {
-            var menu = new ContextMenuStrip {
+            // Only the latest actions menu is kept; the one before it is disposed.
+            _menu?.Dispose();
+            var menu = _menu = new ContextMenuStrip {
                 Font = Theme.F(9f, FontStyle.Regular),
             };
             menu.ShowImageMargin = false;

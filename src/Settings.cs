@@ -44,10 +44,11 @@ namespace App1
                     }
 
                     // Compatibilidad: formato anterior, el archivo era la palabra sola.
-                    var legacy = File.ReadAllText(FilePath).Trim().TrimStart('\uFEFF').Trim();
-                    // Only reached when no valid theme= line exists. A file that holds only the
-                    // word "dark" is still understood.
-                    if (legacy == "dark" || legacy == "light" || legacy == "system")
+                    // Only reached when no valid theme= line exists. The bare word "dark" is still
+                    // understood on a line of its own, also after SaveSetting added other keys.
+                    var legacy = File.ReadAllLines(FilePath).Select(l => l.Trim().TrimStart('\uFEFF').Trim())
+                        .FirstOrDefault(l => l == "dark" || l == "light" || l == "system");
+                    if (legacy != null)
                         return legacy;
                 }
             }
@@ -152,7 +153,7 @@ namespace App1
                 // Every existing line for this key is removed, including duplicates. The new value
                 // goes at the end, so line order can change between saves. Other keys and
                 // unrelated lines, such as a bare legacy theme word, are kept.
-                lines.RemoveAll(l => l.StartsWith(key + "=", StringComparison.OrdinalIgnoreCase));
+                lines.RemoveAll(l => l.TrimStart('\uFEFF', ' ', '\t').StartsWith(key + "=", StringComparison.OrdinalIgnoreCase));
                 lines.Add(key + "=" + value);
 
                 // The file is rewritten whole rather than appended to.

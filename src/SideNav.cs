@@ -36,11 +36,12 @@ public class SideNav : UserControl
     }
 
     /// <summary>
-    /// Rebuilds every button from scratch, so calling it again drops the old buttons and the first
+    /// Rebuilds every button from scratch, so calling it again disposes the old buttons and the first
     /// item ends up highlighted.
     /// </summary>
     public void SetItems(params (string text, string icon)[] items)
     {
+        foreach (var old in _buttons) old.Dispose();
         _buttons.Clear();
         Controls.Clear();
         for (int i = 0; i < items.Length; i++)

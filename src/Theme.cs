@@ -444,7 +444,7 @@ internal static class Theme
         Font? iconFont = string.IsNullOrEmpty(icon) ? null : GlyphFont(9f);
         try
         {
-            var f = F(8.5f, FontStyle.Bold);
+            using var f = F(8.5f, FontStyle.Bold);
             int iconW = iconFont != null ? TextRenderer.MeasureText(icon!, iconFont).Width : 0;
             var ts = TextRenderer.MeasureText(val, f);
             // The chip is the text width plus the icon width plus 18 px of padding, capped at the

@@ -17,6 +17,7 @@ public class TopBar : UserControl
     private float _fontScale = Theme.FontScale;
     private RoundedButton _archivoBtn;
     private RoundedButton _ayudaBtn;
+    private ContextMenuStrip? _menu;
 
     public event Action? SalirRequested;
     public event Action? CerrarSesionRequested;
@@ -124,11 +125,12 @@ public class TopBar : UserControl
 
     /// <summary>
     /// A new menu is built on every click, so check marks and the data entries reflect the current
-    /// state when it opens.
+    /// state when it opens. The menu before it is disposed.
     /// </summary>
-    private static void ShowMenu(RoundedButton button, ToolStripItem[] items)
+    private void ShowMenu(RoundedButton button, ToolStripItem[] items)
     {
-        var cms = new ContextMenuStrip { ShowImageMargin = false };
+        _menu?.Dispose();
+        var cms = _menu = new ContextMenuStrip { ShowImageMargin = false };
         cms.Items.AddRange(items);
         // Opens directly below the button, aligned with its left edge.
         cms.Show(button, new Point(0, button.Height));

@@ -65,15 +65,15 @@ internal static class UiFit
     {
         if (Math.Abs(ratio - 1f) < 0.001f) return;
         root.SuspendLayout();
-        try { EscalarFuentes(root, root.Font, ratio); }
+        try { EscalarFuentes(root, null, ratio); }
         finally { root.ResumeLayout(true); }
         root.PerformLayout();
         root.Invalidate(true);
     }
 
-    /// <param name="fuentePadre">Fuente del padre antes de escalarlo. Un control hijo que la comparte
-    /// por referencia es el que HEREDA la fuente (no tiene una asignada), y debe heredar el tamaño
-    /// escalado del padre en vez de escalar la fuente del padre una vez más.</param>
+    /// <param name="fuentePadre">Fuente del padre ya escalada; null para la raíz, que siempre se escala.
+    /// Un control hijo que la comparte por referencia es el que HEREDA la fuente (no tiene una
+    /// asignada), y ya tiene el tamaño escalado del padre: no se escala una vez más.</param>
     private static void EscalarFuentes(Control control, Font? fuentePadre, float ratio)
     {
         Font original = control.Font;
@@ -84,7 +84,7 @@ internal static class UiFit
             EscalarGrilla(grid, ratio);
 
         foreach (Control child in control.Controls)
-            EscalarFuentes(child, original, ratio);
+            EscalarFuentes(child, control.Font, ratio);
     }
 
     private static void EscalarGrilla(DataGridView grid, float ratio)

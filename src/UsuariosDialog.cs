@@ -182,10 +182,16 @@ public class UsuariosDialog : Form
         // allowed.
         if (MessageBox.Show(this, L10n.F("¿Eliminar el usuario \"{0}\"?", u.Nombre), L10n.T("Confirmar"),
                 MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
-        // Unlike add and edit, a failure here is not caught in this method.
-        Database.DeleteUsuario(u.Id);
-        _changed = true;
-        LoadUsuarios();
+        try
+        {
+            Database.DeleteUsuario(u.Id);
+            _changed = true;
+            LoadUsuarios();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, L10n.T("No se pudo eliminar: ") + ex.Message, L10n.T("Error"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
     }
 
     private void GestionarMaterias()
