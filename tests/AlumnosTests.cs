@@ -45,6 +45,13 @@ public class AlumnosTests
         Assert.Contains("Gomez, Test", pregunta());
         Assert.Single(grid.Rows.Cast<DataGridViewRow>());
         Assert.Equal(1, Database.CountAlumnos());
+
+        for (int i = 10; i < 35; i++) Datos.AlumnoNuevo("400000" + i, "Apellido" + i, "Profesorado de Educación Primaria");
+        vista.RefreshData();
+        var pagina2 = Ui.Boton(vista, "2");
+        Ui.Clic(pagina2);
+        Assert.Equal("Perez", ((Alumno)grid.Rows.Cast<DataGridViewRow>().Single().Tag).Apellido);
+        Assert.True(pagina2.IsDisposed);
     }
 
     [Fact]

@@ -63,19 +63,35 @@ public class ArchivoTests
     public void IdiomaTemaYTamanoSeAplicanYQuedanGuardados()
     {
         Datos.Nueva();
+        File.WriteAllText(Path.Combine(Path.GetDirectoryName(Database.DbPath)!, "settings.txt"), "dark\n");
         using var form = new Form1(Database.ValidarLogin("admin", "admin123")!);
+        var barra = Ui.Buscar<TopBar>(form);
+        float letra = barra.Font.Size;
         Ui.Clic(Ui.Boton(form, "Materias"));
         Menu.Archivo(form, "Idioma", "English");
+        // The theme word of the older settings file is still read beside the saved language.
+        Assert.Equal("dark", Settings.LoadTheme());
         Assert.Equal(Theme.Primary, Ui.Boton(form, "Subjects").FillColor);
         Assert.Contains(Ui.Todos(form).OfType<RoundedButton>(), b => b.Text == "Subjects");
         Menu.Archivo(form, "Theme", "Dark");
         Assert.Equal(Palette.Dark.Bg, Ui.Buscar<MateriasView>(form).BackColor);
         Menu.Archivo(form, "Interface size", "Large (115%)");
+        Assert.Equal(letra * 1.15f, barra.Font.Size, 3);
         Assert.Equal(("en", "dark", 1.15f), (Settings.LoadLang(), Settings.LoadTheme(), Settings.LoadFontScale()));
         Menu.Archivo(form, "Theme", "Light");
         Menu.Archivo(form, "Language", "Español");
         Assert.Contains(Ui.Todos(form).OfType<RoundedButton>(), b => b.Text == "Materias");
         Theme.FontScale = 1f;
+    }
+
+    [Fact]
+    public void EscalarFuentesEscalaLaRaizYUnaSolaVezLoQueSeHereda()
+    {
+        var nieto = new Label();
+        var hijo = new Panel { Font = new Font("Segoe UI", 8f), Controls = { nieto } };
+        using var raiz = new Panel { Font = new Font("Segoe UI", 10f), Controls = { hijo, new Label() } };
+        UiFit.ScaleFonts(raiz, 1.5f);
+        Assert.Equal(new[] { 15f, 12f, 12f, 15f }, new[] { raiz, hijo, nieto, raiz.Controls[1] }.Select(c => c.Font.Size));
     }
 
     [Fact]

@@ -99,5 +99,6 @@ public class InicioTests
         Assert.Equal("¿Eliminar el examen de Matemática (Tecnicatura Superior en Desarrollo de Software) (Final)?", mensaje);
         Assert.Equal(0, filasAlFinal);
         Assert.Empty(Database.GetExamenesDelDia(DateTime.Today));
+        Assert.True(dia.IsDisposed);
     }
 }

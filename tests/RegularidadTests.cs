@@ -14,12 +14,15 @@ public class RegularidadTests
             (matematica, "Parcial 1", (double?)8), (matematica, "Parcial 2", (double?)3),
             (Datos.MateriaId("Arquitectura de Computadoras"), "Parcial 1", (double?)5),
         });
+        Database.SaveAsistencia(1, "2026-03-10", matematica, new[] { (id, true) });
         using var vista = new RegularidadView();
         vista.RefreshData();
         var grid = Ui.Buscar<DataGridView>(vista);
         DataGridViewRow Fila(string materia) => grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["materia"].Value == materia);
         Assert.Equal(new[] { "Promocionado", "Libre", "Regular" },
             new[] { "Programación I", "Matemática", "Arquitectura de Computadoras" }.Select(m => (string)Fila(m).Cells["condicion"].Value));
+        // One class attended, whatever the number of grades in the subject.
+        Assert.Equal(("1 / 1\nclases", 100), ((string)Fila("Matemática").Cells["asistencia"].Value, (int)Fila("Matemática").Cells["presentismo"].Value));
 
         Fila("Matemática").Selected = true;
         var ruta = Path.Combine(Datos.Carpeta, "regularidad.pdf");
