@@ -68,7 +68,7 @@ public class AsistenciaDialog : Form
         _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "alumno", HeaderText = L10n.T("ALUMNO"), AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill, ReadOnly = true });
         _grid.Columns.Add(new DataGridViewCheckBoxColumn { Name = "presente", HeaderText = L10n.T("PRESENTE"), Width = 100 });
         // A click on a check box is committed at once, so the count below follows every click.
-        _grid.CurrentCellDirtyStateChanged += (_, _) => { if (_grid.IsCurrentCellDirty) _grid.CommitEdit(DataGridViewDataErrorContexts.Commit); };
+        _grid.CellContentClick += (_, _) => _grid.CommitEdit(DataGridViewDataErrorContexts.Commit);
         _grid.CellValueChanged += (_, _) => ActualizarPresentes();
         root.Controls.Add(_grid, 0, 3);
 

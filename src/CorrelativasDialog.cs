@@ -89,7 +89,7 @@ public class CorrelativasDialog : Form
         _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "materia", HeaderText = L10n.T("MATERIA"), AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill, ReadOnly = true });
         // A ticked box is committed at once, so CellValueChanged updates the count without leaving
         // the cell.
-        _grid.CurrentCellDirtyStateChanged += (s, e) => { if (_grid.IsCurrentCellDirty) _grid.CommitEdit(DataGridViewDataErrorContexts.Commit); };
+        _grid.CellContentClick += (s, e) => _grid.CommitEdit(DataGridViewDataErrorContexts.Commit);
         _grid.CellValueChanged += (s, e) =>
         {
             // Indices are -1 for header cells, and only changes in the check column affect the

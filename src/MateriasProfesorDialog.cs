@@ -58,7 +58,7 @@ public class MateriasProfesorDialog : Form
         _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "carrera", HeaderText = L10n.T("CARRERA"), AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill, ReadOnly = true });
         // A checkbox edit is committed as soon as it is made, so CellValueChanged follows at once.
         // The index checks skip header cells, where the index is -1.
-        _grid.CurrentCellDirtyStateChanged += (s, e) => { if (_grid.IsCurrentCellDirty) _grid.CommitEdit(DataGridViewDataErrorContexts.Commit); };
+        _grid.CellContentClick += (s, e) => _grid.CommitEdit(DataGridViewDataErrorContexts.Commit);
         _grid.CellValueChanged += (s, e) => { if (e.RowIndex >= 0 && e.ColumnIndex >= 0 && _grid.Columns[e.ColumnIndex].Name == "check") UpdateInfo(); };
         root.Controls.Add(_grid, 0, 2);
 
