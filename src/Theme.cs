@@ -418,8 +418,11 @@ internal static class Theme
         FillCellBackground(e, e.State.HasFlag(DataGridViewElementStates.Selected));
         var r = e.CellBounds;
         var lines = (e.Value?.ToString() ?? "").Split('\n');
-        TextRenderer.DrawText(e.Graphics, lines[0], F(9f, FontStyle.Bold), new Point(r.X + 6, r.Y + 8), Text, TextLeft);
-        if (lines.Length > 1) TextRenderer.DrawText(e.Graphics, lines[1], F(8f), new Point(r.X + 6, r.Y + 25), Muted, TextLeft);
+        // Both fonts are created per painted cell and disposed here.
+        using var bold = F(9f, FontStyle.Bold);
+        using var small = F(8f);
+        TextRenderer.DrawText(e.Graphics, lines[0], bold, new Point(r.X + 6, r.Y + 8), Text, TextLeft);
+        if (lines.Length > 1) TextRenderer.DrawText(e.Graphics, lines[1], small, new Point(r.X + 6, r.Y + 25), Muted, TextLeft);
         e.Handled = true;
     }
 
