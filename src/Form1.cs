@@ -176,8 +176,8 @@ namespace App1
                 // Reapplied on every rebuild because notasView1 is a new instance each time.
                 var mias = Database.GetMateriasProfesor(_usuario.Id);
                 notasView1.SetRestriccionMaterias(mias);
-                // Third tuple element of each subject, without duplicates.
-                _dashboard.SetRestriccionCarreras(Database.GetMateriasConCarrera(_usuario.Id).Select(m => m.Item3).Distinct().ToList());
+                // The career of each subject, without duplicates.
+                _dashboard.SetRestriccionCarreras(Database.GetMateriasConCarrera(_usuario.Id).Select(m => m.carrera).Distinct().ToList());
                 OnNavChanged(0);
             }
         }
