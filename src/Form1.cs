@@ -351,7 +351,7 @@ namespace App1
             // Exporta todos los datos a una carpeta (seleccionada por el usuario)
             using var dlg = new FolderBrowserDialog
             {
-                Description = L10n.F("Seleccione dónde crear la carpeta \"{0}\"", "EduGestionAR - Datos"),
+                Description = L10n.F("Seleccione dónde crear la carpeta \"{0}\"", CsvDatos.NombreCarpeta),
                 UseDescriptionForTitle = true,
                 ShowNewFolderButton = true,
                 SelectedPath = CarpetaDatosInicial()
@@ -374,7 +374,7 @@ namespace App1
             // Restaura todos los datos leyendo los .csv de la carpeta seleccionada
             using var dlg = new FolderBrowserDialog
             {
-                Description = L10n.F("Seleccione la carpeta \"{0}\"", "EduGestionAR - Datos"),
+                Description = L10n.F("Seleccione la carpeta \"{0}\"", CsvDatos.NombreCarpeta),
                 UseDescriptionForTitle = true,
                 SelectedPath = CarpetaDatosInicial()
             };
