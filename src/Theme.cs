@@ -306,18 +306,12 @@ internal static class Theme
     public const TextFormatFlags TextLeft = TextFormatFlags.Left | TextFormatFlags.NoPadding;
 
     public static Label Label(string text, float size, Color color, FontStyle style = FontStyle.Regular, Color? bg = null)
-    {
-        var l = new Label { Text = text, Font = F(size, style), ForeColor = color, BackColor = bg ?? Surface, AutoSize = true, Margin = new Padding(0) };
-        return l;
-    }
+        => new Label { Text = text, Font = F(size, style), ForeColor = color, BackColor = bg ?? Surface, AutoSize = true, Margin = new Padding(0) };
 
 
     /// <summary>Glyph label rendered with the Material Icons font.</summary>
     public static Label Glyph(string glyph, float size, Color color, Color? bg = null)
-    {
-        var l = new Label { Text = glyph, Font = GlyphFont(size), ForeColor = color, BackColor = bg ?? Surface, AutoSize = true, Margin = new Padding(0) };
-        return l;
-    }
+        => new Label { Text = glyph, Font = GlyphFont(size), ForeColor = color, BackColor = bg ?? Surface, AutoSize = true, Margin = new Padding(0) };
 
     /// <summary>
     /// Centers a run of equal-size icons with a fixed gap inside a cell of
