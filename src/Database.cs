@@ -1511,13 +1511,13 @@ internal static class Database
     /// presentes en las clases cargadas a ese nivel).</summary>
     public static double AsistenciaPromedio(int idMateria = 0)
     {
-        var mark = AsistenciaMateriaInClause(idMateria, "asistencia");
+        var filtroMateria = AsistenciaMateriaInClause(idMateria, "asistencia");
         using var conn = new SqliteConnection(ConnectionString);
         conn.Open();
         using var cmd = conn.CreateCommand();
         // Each student's percentage is computed first, then those percentages are averaged.
         // Example: 9 of 10 and 5 of 10 give (90 + 50) / 2 = 70. No rows gives 0.
-        cmd.CommandText = "SELECT AVG(presentes * 100.0 / totales) FROM (SELECT SUM(presente) AS presentes, COUNT(*) AS totales FROM asistencia WHERE 1=1" + mark + "  GROUP BY id_alumno);";
+        cmd.CommandText = "SELECT AVG(presentes * 100.0 / totales) FROM (SELECT SUM(presente) AS presentes, COUNT(*) AS totales FROM asistencia WHERE 1=1" + filtroMateria + "  GROUP BY id_alumno);";
         if (idMateria > 0) cmd.Parameters.AddWithValue("$m", idMateria);
         var v = cmd.ExecuteScalar();
         return v == DBNull.Value ? 0 : Convert.ToDouble(v);
@@ -1525,24 +1525,24 @@ internal static class Database
 
     public static int CountAsistenciaAlta(int idMateria = 0)
     {
-        var mark = AsistenciaMateriaInClause(idMateria, "asistencia");
+        var filtroMateria = AsistenciaMateriaInClause(idMateria, "asistencia");
         using var conn = new SqliteConnection(ConnectionString);
         conn.Open();
         using var cmd = conn.CreateCommand();
         // "High" attendance means 85 % or more of the loaded rows for each student.
-        cmd.CommandText = "SELECT COUNT(*) FROM (SELECT SUM(presente) AS presentes, COUNT(*) AS totales FROM asistencia WHERE 1=1" + mark + "  GROUP BY id_alumno  HAVING presentes * 100.0 / totales >= 85);";
+        cmd.CommandText = "SELECT COUNT(*) FROM (SELECT SUM(presente) AS presentes, COUNT(*) AS totales FROM asistencia WHERE 1=1" + filtroMateria + "  GROUP BY id_alumno  HAVING presentes * 100.0 / totales >= 85);";
         if (idMateria > 0) cmd.Parameters.AddWithValue("$m", idMateria);
         return Convert.ToInt32(cmd.ExecuteScalar());
     }
 
     public static int CountAsistenciaRiesgo(int idMateria = 0)
     {
-        var mark = AsistenciaMateriaInClause(idMateria, "asistencia");
+        var filtroMateria = AsistenciaMateriaInClause(idMateria, "asistencia");
         using var conn = new SqliteConnection(ConnectionString);
         conn.Open();
         using var cmd = conn.CreateCommand();
         // "At risk" means under 60 %. Example: 5 of 9 is 55.6 %, so it counts.
-        cmd.CommandText = "SELECT COUNT(*) FROM (SELECT SUM(presente) AS presentes, COUNT(*) AS totales FROM asistencia WHERE 1=1" + mark + "  GROUP BY id_alumno  HAVING presentes * 100.0 / totales < 60);";
+        cmd.CommandText = "SELECT COUNT(*) FROM (SELECT SUM(presente) AS presentes, COUNT(*) AS totales FROM asistencia WHERE 1=1" + filtroMateria + "  GROUP BY id_alumno  HAVING presentes * 100.0 / totales < 60);";
         if (idMateria > 0) cmd.Parameters.AddWithValue("$m", idMateria);
         return Convert.ToInt32(cmd.ExecuteScalar());
     }
