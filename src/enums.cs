@@ -1,7 +1,7 @@
 namespace App1;
 
 /// <summary>
-/// Destination screen chosen for imported data.
+/// Screen that a dashboard card opens when clicked.
 /// </summary>
 public enum DashboardDestination
 {
