@@ -51,15 +51,14 @@ public class LoginForm : Form
         card.Controls.Add(_subtitulo);
 
         // Logo: la imagen se asigna en OnLoad según el tema
-        var logoPic = new PictureBox
+        _logo = new PictureBox
         {
             Size = new Size(190, 53),
             Location = new Point((card.Width - 190) / 2, 76),
             SizeMode = PictureBoxSizeMode.Zoom,
             BackColor = Color.Transparent
         };
-        _logo = logoPic;
-        card.Controls.Add(logoPic);
+        card.Controls.Add(_logo);
 
         // ---- CAMPOS ----
         var lblU = Theme.Label(L10n.T("Usuario"), 9f, Theme.Muted, FontStyle.Bold, Theme.Surface);
